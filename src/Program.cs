@@ -49,8 +49,8 @@ namespace C64VideoConverter
         }
 
         /// <summary>
-        /// When true, pixel values after adding error, and the accumulated errors, are held to
-        /// 0..255.
+        /// When true, pixel values after adding error are held to 0..255, and the accumulated
+        /// errors to -255..255.
         /// </summary>
         private static bool clip = true;
 
@@ -147,7 +147,7 @@ namespace C64VideoConverter
             else if (args[0] == "q")
             {
                 fileName = args[1];
-                QuantizeToC64Colors(fileName);
+                QuantizeToC64Colors(fileName).Save(fileName + ".png");
             }
             else if (args[0] == "r")
             {
@@ -333,8 +333,8 @@ namespace C64VideoConverter
             {
                 if (l > 255)
                     return 255;
-                if (l < 0)
-                    return 0;
+                if (l < -255)
+                    return -255;
             }
 
             return l;
@@ -346,8 +346,8 @@ namespace C64VideoConverter
             {
                 if (c > 255)
                     return 255;
-                if (c < 0)
-                    return 0;
+                if (c < -255)
+                    return -255;
             }
 
             return c;
@@ -407,8 +407,7 @@ namespace C64VideoConverter
                     // row 79.
                     if (x != 160 - 1)
                     {
-                        // When clip is on, the accumulated error is held to 0..255, so a negative
-                        // total error is stored as 0.
+                        // When clip is on, the accumulated error is held to -255..255.
                         L_errorLine[y, x + 1] = ClipL(L_errorLine[y, x + 1] + quantisationErrorR * 7 / 16);
                         A_errorLine[y, x + 1] = ClipC(A_errorLine[y, x + 1] + quantisationErrorG * 7 / 16);
                         B_errorLine[y, x + 1] = ClipC(B_errorLine[y, x + 1] + quantisationErrorB * 7 / 16);
@@ -700,9 +699,7 @@ namespace C64VideoConverter
 
         static void ProcessImagesRGB(string filePath, string filePrefix, string fileSuffix, string outputFile, int skip, int height)
         {
-            // File.OpenWrite does not shorten an existing file, so bytes beyond the new output can
-            // remain from a longer earlier file.
-            FileStream outFile = File.OpenWrite(outputFile);
+            FileStream outFile = File.Create(outputFile);
             int i = 1;
             while (true)
             {
@@ -710,7 +707,7 @@ namespace C64VideoConverter
                 // at 1 and steps by skip; skip must be positive, or the same file is read again
                 // and again.
                 string fileName = (String.Format("{0}{1}{2}", filePrefix, i.ToString().PadLeft(5, '0'), fileSuffix));
-                string imagePath = String.Format("{0}\\{1}", filePath, fileName);
+                string imagePath = Path.Combine(filePath, fileName);
                 Console.WriteLine("Processing : " + imagePath);
                 try
                 {
@@ -882,7 +879,7 @@ namespace C64VideoConverter
 
         static void GeneratePattern(string filePath)
         {
-            FileStream outFile = File.OpenWrite(filePath);
+            FileStream outFile = File.Create(filePath);
             // This writes 240 Fibonacci numbers, each as 8 bytes with the most significant byte
             // first, 1920 bytes in total. Terms past the 93rd no longer fit in a ulong and wrap,
             // because arithmetic here is unchecked.
@@ -911,14 +908,15 @@ namespace C64VideoConverter
             var colors = new byte[4];
             var frame = new byte[FrameSize];
             // Frames are a fixed 3840 bytes each (96 hi-res lines). The output name uses the byte
-            // offset of the frame, not its frame number, and the out folder must already exist.
+            // offset of the frame, not its frame number, and the out folder is made when missing.
+            Directory.CreateDirectory("out");
             for (var i = 0; i < fileBytes.Length; i += FrameSize)
             {
                 // The four colour bytes are taken from the start of each frame's own data.
                 Array.Copy(fileBytes, i, colors, 0, 4);
                 Array.Copy(fileBytes, i, frame, 0, FrameSize);
                 var bitmap = Bin2ImageFB(frame, colors);
-                bitmap.Save("out\\scene" + i + ".png");
+                bitmap.Save(Path.Combine("out", "scene" + i + ".png"));
 
             }
         }
@@ -970,11 +968,12 @@ namespace C64VideoConverter
             // steps of that size.
             int multiColorCount = Program.GetFrameSize(80, true);
             var frame = new byte[multiColorCount];
+            Directory.CreateDirectory("out");
             for (var i = 0; i < fileBytes.Length; i += multiColorCount)
             {
                 Array.Copy(fileBytes, i, frame, 0, multiColorCount);
                 var bitmap = Bin2ImageFBMulti(frame);
-                bitmap.Save("out\\scene" + i + ".png");
+                bitmap.Save(Path.Combine("out", "scene" + i + ".png"));
 
             }
         }
@@ -1031,18 +1030,33 @@ namespace C64VideoConverter
 
         private static void ProcessDupImages(string inputFile, string outputFile, int count)
         {
+            Console.WriteLine("Processing : " + inputFile);
+            FileStream outFile = File.Create(outputFile);
 
+            var bitmap = new Bitmap(inputFile);
+
+            // The same hi-res frame as ProcessImage writes: the four colour indexes in its first
+            // 4 bytes, then the frame from its 5th byte, repeated count times.
+            var colorsAndData = ConvertBitmapActual(bitmap, 0, 96, false);
+            byte[] data = colorsAndData.Item1;
+            byte[] colors = colorsAndData.Item2;
+            for (int i = 0; i < count; i++)
+            {
+                outFile.Write(colors, 0, colors.Length);
+                outFile.Write(data, colors.Length, data.Length - colors.Length);
+            }
+            outFile.Close();
         }
 
         static void ProcessImages(string filePath, string filePrefix, string fileSuffix, string outputFile, int skip, int yStart, int height, bool mc)
         {
-            FileStream outFile = File.OpenWrite(outputFile);
+            FileStream outFile = File.Create(outputFile);
             // This loop starts numbering at 0, unlike ProcessImagesRGB, which starts at 1.
             int i = 0;
             while (true)
             {
                 string fileName = (String.Format("{0}{1}{2}", filePrefix, i.ToString().PadLeft(5, '0'), fileSuffix));
-                string imagePath = String.Format("{0}\\{1}", filePath, fileName);
+                string imagePath = Path.Combine(filePath, fileName);
                 Console.WriteLine("Processing : " + imagePath);
                 try
                 {
@@ -1083,7 +1097,7 @@ namespace C64VideoConverter
         static void ProcessImage(string filePath, string outputFile, int yStart, int height, bool mc)
         {
             Console.WriteLine("Processing : " + filePath);
-            FileStream outFile = File.OpenWrite(outputFile);
+            FileStream outFile = File.Create(outputFile);
 
             var bitmap = new Bitmap(filePath);
 
