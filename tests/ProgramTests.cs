@@ -62,8 +62,8 @@ namespace C64VideoConverter.Tests
             return Draw(name, 160, 96, (x, y) => Palette[(bands ? x / 40 : y / 24) % 4]);
         }
 
-        // The decoded image must equal the source, but for the cells whose first bytes hold the
-        // colour indexes.
+        // The decoded image must equal the source, but for the cell columns whose first bytes hold
+        // the colour indexes.
         private static void AssertSamePixels(string expected, string actual, int skipped)
         {
             using (var a = new Bitmap(expected))
@@ -181,23 +181,10 @@ namespace C64VideoConverter.Tests
                 Assert.All(bytes.Skip(row * 400 + 360).Take(40), b => Assert.InRange(b, 0, 15));
         }
 
-        private static double MeanGrey(Bitmap bitmap, out bool allPalette)
+        private static Color[] Pixels(Bitmap bitmap)
         {
-            var palette = new[]
-            {
-                0x000000, 0xFFFFFF, 0x68372B, 0x70A4B2, 0x6F3D86, 0x588D43, 0x352879, 0xB8C76F,
-                0x6F4F25, 0x433900, 0x9A6759, 0x444444, 0x6C6C6C, 0x9AD284, 0x6C5EB5, 0x959595
-            };
-            double sum = 0;
-            allPalette = true;
-            for (int y = 0; y < bitmap.Height; y++)
-                for (int x = 0; x < bitmap.Width; x++)
-                {
-                    var c = bitmap.GetPixel(x, y);
-                    sum += (c.R + c.G + c.B) / 3.0;
-                    allPalette &= palette.Contains(c.ToArgb() & 0xFFFFFF);
-                }
-            return sum / (bitmap.Width * bitmap.Height);
+            return Enumerable.Range(0, bitmap.Width * bitmap.Height)
+                .Select(i => bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width)).ToArray();
         }
 
         [Fact]
@@ -208,9 +195,13 @@ namespace C64VideoConverter.Tests
 
             using (var result = new Bitmap(image + ".png"))
             {
+                var palette = new[]
+                {
+                    0x000000, 0xFFFFFF, 0x68372B, 0x70A4B2, 0x6F3D86, 0x588D43, 0x352879, 0xB8C76F,
+                    0x6F4F25, 0x433900, 0x9A6759, 0x444444, 0x6C6C6C, 0x9AD284, 0x6C5EB5, 0x959595
+                };
                 Assert.Equal(new Size(160, 80), result.Size);
-                MeanGrey(result, out bool allPalette);
-                Assert.True(allPalette);
+                Assert.All(Pixels(result), c => Assert.Contains(c.ToArgb() & 0xFFFFFF, palette));
             }
         }
 
@@ -221,7 +212,7 @@ namespace C64VideoConverter.Tests
             Run("q", image);
 
             using (var result = new Bitmap(image + ".png"))
-                Assert.InRange(MeanGrey(result, out _), 37, 44);
+                Assert.InRange(Pixels(result).Average(c => (c.R + c.G + c.B) / 3.0), 37, 44);
         }
     }
 }
