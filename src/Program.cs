@@ -210,13 +210,13 @@ namespace C64VideoConverter
             L_errorLine2 = L_errorLine1;
             L_errorLine1 = tempLine;
 
-            tempLine = L_errorLine2;
-            L_errorLine2 = L_errorLine1;
-            L_errorLine1 = tempLine;
+            tempLine = A_errorLine2;
+            A_errorLine2 = A_errorLine1;
+            A_errorLine1 = tempLine;
 
-            tempLine = L_errorLine2;
-            L_errorLine2 = L_errorLine1;
-            L_errorLine1 = tempLine;
+            tempLine = B_errorLine2;
+            B_errorLine2 = B_errorLine1;
+            B_errorLine1 = tempLine;
         }
 
         static double[] L_errorLine1 = new double[160];
@@ -464,6 +464,9 @@ namespace C64VideoConverter
                 }
             }
 
+            bitmap.Dispose();
+            floydBitmap.Dispose();
+            floydBitmap2.Dispose();
             return quatizedBitMap;
 
         }
@@ -717,6 +720,7 @@ namespace C64VideoConverter
                     // The image is dithered at 160x80 first, so height should not be more than 80
                     // here.
                     var data = ConvertBitmapRGBDouble(bitmapFloid, height);
+                    bitmapFloid.Dispose();
                     
                     outFile.Write(data, 0, data.Length);
 
@@ -1063,6 +1067,7 @@ namespace C64VideoConverter
                     var bitmap = new Bitmap(imagePath);
 
                     var colorsAndData = ConvertBitmapActual(bitmap, yStart, height, mc);
+                    bitmap.Dispose();
                     if (!mc)
                     {
                         byte[] colors = colorsAndData.Item1;
@@ -1240,7 +1245,7 @@ namespace C64VideoConverter
 
                 // This branch picks up to four distinct RGB values from a 160x96 image, then maps
                 // each one to its nearest palette entry. The 2-bit pixel value is the position of
-                // its RGB value in that list.
+                // its RGB value in that list; a colour past the first four gets 0.
                 GetColors(bitmap, rgbArray, count); // This gets the colour values from the Bitmap
 
                 for (int x = 0; x < rgbArray.Count; x++)
@@ -1382,7 +1387,7 @@ namespace C64VideoConverter
                         // count has four slots, one for each pixel value a 2-bit field can hold.
                         count[rgbIndex]++;
                     }
-                    else
+                    else if (rgbArray.Count < count.Length)
                     {
                         Rgb rgb = new Rgb();
                         rgb.R = (double)clr.R;

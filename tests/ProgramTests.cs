@@ -96,6 +96,13 @@ namespace C64VideoConverter.Tests
             var bytes = File.ReadAllBytes("image.bin");
             Assert.Equal(3840, bytes.Length);
             Assert.Equal(new byte[] { 0, 1, 2, 5 }, bytes.Take(4));
+
+            // A fifth colour is left out of the palette.
+            Run(Draw("five.png", 160, 96, (x, y) => Palette[x / 32]), "five.bin");
+
+            bytes = File.ReadAllBytes("five.bin");
+            Assert.Equal(3840, bytes.Length);
+            Assert.Equal(new byte[] { 0, 1, 2, 5 }, bytes.Take(4));
         }
 
         [Fact]
