@@ -25,7 +25,7 @@ namespace C64VideoConverter
         private static object[] allColorsArray = new object[256];
         private static Lab[] c64Colors = new Lab[16];
         private static double[] distanceToOrigin = new double[16];
-        static ColorMine.ColorSpaces.Rgb[] c64ColorsRgb = new ColorMine.ColorSpaces.Rgb[16];
+        static Rgb[] c64ColorsRgb = new Rgb[16];
 
         private static double GetDistance(
             Lab c1,
@@ -164,9 +164,8 @@ namespace C64VideoConverter
                 int skip = Convert.ToInt32(args[2]);
                 int yStart = Convert.ToInt32(args[3]);
                 int height = Convert.ToInt32(args[4]);
-                int temp = Convert.ToInt32(args[5]);
-                bool multiColour = temp == 1;
-                // temp is 1 for multicolour; any other value gives hi-res.
+                // 1 is multicolour; any other value gives hi-res.
+                bool multiColour = Convert.ToInt32(args[5]) == 1;
                 ProcessImages(fileName, "Scene", ".png", output, skip, yStart, height, multiColour);
             }
             else if (args.Length > 1)
@@ -264,7 +263,7 @@ namespace C64VideoConverter
             return c64Colors[idx];
         }
 
-        private static ColorMine.ColorSpaces.Rgb GetNearestC64Color(Rgb c1)
+        private static Rgb GetNearestC64Color(Rgb c1)
         {
             double distance = GetDistance(c1, c64ColorsRgb[0]);
             byte idx = 0;
@@ -284,9 +283,9 @@ namespace C64VideoConverter
         private static int GetNearestC64Color(Color color)
         {
             Rgb rgb = new Rgb();
-            rgb.R = (double)color.R;
-            rgb.G = (double)color.G;
-            rgb.B = (double)color.B;
+            rgb.R = color.R;
+            rgb.G = color.G;
+            rgb.B = color.B;
 
             double distance = GetDistance(rgb, c64ColorsRgb[0]);
             byte idx = 0;
@@ -306,9 +305,9 @@ namespace C64VideoConverter
         private static int GetNearestC64Color(Color color, List<int> availableColors)
         {
             Rgb rgb = new Rgb();
-            rgb.R = (double)color.R;
-            rgb.G = (double)color.G;
-            rgb.B = (double)color.B;
+            rgb.R = color.R;
+            rgb.G = color.G;
+            rgb.B = color.B;
 
             // The list must not be empty. Its first entry is the starting best choice, and a tie
             // keeps the colour that comes earlier in the list.
@@ -363,7 +362,6 @@ namespace C64VideoConverter
             
             Bitmap floydBitmap = new Bitmap(160, 80);
             Bitmap quatizedBitMap = new Bitmap(160, 80);
-            Bitmap floydBitmap2 = new Bitmap(160, 80);
 
 
 
@@ -396,7 +394,7 @@ namespace C64VideoConverter
                     ApplyErrorAndClip(L_errorLine[y, x], A_errorLine[y, x], B_errorLine[y, x], actual);
 
 
-                    ColorMine.ColorSpaces.Rgb c64Actual = GetNearestC64Color(actual);
+                    Rgb c64Actual = GetNearestC64Color(actual);
 
                     quantisationErrorR = (actual.R - c64Actual.R);
                     quantisationErrorG = (actual.G - c64Actual.G);
@@ -458,7 +456,7 @@ namespace C64VideoConverter
                     if (!colorList.Exists(c => c == nearest))
                         nearest = GetNearestC64Color(color, colorList);
 
-                    ColorMine.ColorSpaces.Rgb c64 = c64ColorsRgb[nearest];
+                    Rgb c64 = c64ColorsRgb[nearest];
 
                     quatizedBitMap.SetPixel(x, y, Color.FromArgb(Convert.ToInt32(c64.R), Convert.ToInt32(c64.G), Convert.ToInt32(c64.B)));
                 }
@@ -466,7 +464,6 @@ namespace C64VideoConverter
 
             bitmap.Dispose();
             floydBitmap.Dispose();
-            floydBitmap2.Dispose();
             return quatizedBitMap;
 
         }
@@ -957,7 +954,7 @@ namespace C64VideoConverter
                     int s = shift[x % 4];
                     int maskedByte = (img[frameidx] & m) >> s;
                     var clr = c64Colors[colors[maskedByte]];
-                    var newClr = clr.To<ColorMine.ColorSpaces.Rgb>();
+                    var newClr = clr.To<Rgb>();
                     theBitmap.SetPixel(x, y, Color.FromArgb(Convert.ToInt32(newClr.R), Convert.ToInt32(newClr.G), Convert.ToInt32(newClr.B)));
 
                 }
@@ -1023,7 +1020,7 @@ namespace C64VideoConverter
                         clrIdx = frameD800;
                     }
                     var clr = c64Colors[clrIdx];
-                    var newClr = clr.To<ColorMine.ColorSpaces.Rgb>();
+                    var newClr = clr.To<Rgb>();
                     theBitmap.SetPixel(x, y, Color.FromArgb(Convert.ToInt32(newClr.R), Convert.ToInt32(newClr.G), Convert.ToInt32(newClr.B)));
 
                 }
@@ -1239,7 +1236,7 @@ namespace C64VideoConverter
             }
             else
             {
-                List<Rgb> rgbArray = new List<ColorMine.ColorSpaces.Rgb>();
+                List<Rgb> rgbArray = new List<Rgb>();
                 int[] count = new int[4];
                 byte[] colors = new byte[4]; // Return this to build the BIN file - this contains the first four colours to use
 
@@ -1304,9 +1301,9 @@ namespace C64VideoConverter
         private static byte GetC64Color(int red, int green, int blue)
         {
             Rgb rgb = new Rgb();
-            rgb.R = (double)red;
-            rgb.G = (double)green;
-            rgb.B = (double)blue;
+            rgb.R = red;
+            rgb.G = green;
+            rgb.B = blue;
 
             var lab = rgb.To<Lab>();
             double dist = Program.GetDistance(lab, c64Colors[0]);
@@ -1390,9 +1387,9 @@ namespace C64VideoConverter
                     else if (rgbArray.Count < count.Length)
                     {
                         Rgb rgb = new Rgb();
-                        rgb.R = (double)clr.R;
-                        rgb.G = (double)clr.G;
-                        rgb.B = (double)clr.B;
+                        rgb.R = clr.R;
+                        rgb.G = clr.G;
+                        rgb.B = clr.B;
                         rgbArray.Add(rgb);
                     }
 
