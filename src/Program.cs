@@ -226,8 +226,8 @@ namespace C64VideoConverter
         static double[] B_errorLine1 = new double[160];
         static double[] B_errorLine2 = new double[160];
 
-        static double[,] L_errorLine = new double[80, 160];
-        static double[,] A_errorLine = new double[80, 160];
+        static double[,] R_errorLine = new double[80, 160];
+        static double[,] G_errorLine = new double[80, 160];
         static double[,] B_errorLine = new double[80, 160];
 
         static void ClearErrorImage()
@@ -236,8 +236,8 @@ namespace C64VideoConverter
             {
                 for (int j = 0; j < 160; j++)
                 {
-                    L_errorLine[i, j] = 0;
-                    A_errorLine[i, j] = 0;
+                    R_errorLine[i, j] = 0;
+                    G_errorLine[i, j] = 0;
                     B_errorLine[i, j] = 0;
                 }
             }
@@ -372,8 +372,6 @@ namespace C64VideoConverter
 
             for (int y = 0; y < 80; y++)
             {
-                // The arrays named L_, A_ and B_ here actually hold the red, green and blue
-                // errors, in that order.
                 double quantisationErrorR = 0;
                 double quantisationErrorG = 0;
                 double quantisationErrorB = 0;
@@ -391,7 +389,7 @@ namespace C64VideoConverter
                     // The carried-over error is added before the nearest colour is looked up, so
                     // the choice for this pixel already accounts for the rounding of its earlier
                     // neighbours.
-                    ApplyErrorAndClip(L_errorLine[y, x], A_errorLine[y, x], B_errorLine[y, x], actual);
+                    ApplyErrorAndClip(R_errorLine[y, x], G_errorLine[y, x], B_errorLine[y, x], actual);
 
 
                     Rgb c64Actual = GetNearestC64Color(actual);
@@ -406,27 +404,27 @@ namespace C64VideoConverter
                     if (x != 160 - 1)
                     {
                         // When clip is on, the accumulated error is held to -255..255.
-                        L_errorLine[y, x + 1] = ClipL(L_errorLine[y, x + 1] + quantisationErrorR * 7 / 16);
-                        A_errorLine[y, x + 1] = ClipC(A_errorLine[y, x + 1] + quantisationErrorG * 7 / 16);
+                        R_errorLine[y, x + 1] = ClipL(R_errorLine[y, x + 1] + quantisationErrorR * 7 / 16);
+                        G_errorLine[y, x + 1] = ClipC(G_errorLine[y, x + 1] + quantisationErrorG * 7 / 16);
                         B_errorLine[y, x + 1] = ClipC(B_errorLine[y, x + 1] + quantisationErrorB * 7 / 16);
                     }
 
                     if (y != 80 - 1)
                     {
-                        L_errorLine[y + 1, x] = ClipL(L_errorLine[y + 1, x] + quantisationErrorR * 5 / 16);
-                        A_errorLine[y + 1, x] = ClipC(A_errorLine[y + 1, x] + quantisationErrorG * 5 / 16);
+                        R_errorLine[y + 1, x] = ClipL(R_errorLine[y + 1, x] + quantisationErrorR * 5 / 16);
+                        G_errorLine[y + 1, x] = ClipC(G_errorLine[y + 1, x] + quantisationErrorG * 5 / 16);
                         B_errorLine[y + 1, x] = ClipC(B_errorLine[y + 1, x] + quantisationErrorB * 5 / 16);
 
                         if (x != 0)
                         {
-                            L_errorLine[y + 1, x - 1] = ClipL(L_errorLine[y + 1, x - 1] + quantisationErrorR * 3 / 16);
-                            A_errorLine[y + 1, x - 1] = ClipC(A_errorLine[y + 1, x - 1] + quantisationErrorG * 3 / 16);
+                            R_errorLine[y + 1, x - 1] = ClipL(R_errorLine[y + 1, x - 1] + quantisationErrorR * 3 / 16);
+                            G_errorLine[y + 1, x - 1] = ClipC(G_errorLine[y + 1, x - 1] + quantisationErrorG * 3 / 16);
                             B_errorLine[y + 1, x - 1] = ClipC(B_errorLine[y + 1, x - 1] + quantisationErrorB * 3 / 16);
                         }
                         if (x != 160 - 1)
                         {
-                            L_errorLine[y + 1, x + 1] = ClipL(L_errorLine[y + 1, x + 1] + quantisationErrorR * 1 / 16);
-                            A_errorLine[y + 1, x + 1] = ClipC(A_errorLine[y + 1, x + 1] + quantisationErrorG * 1 / 16);
+                            R_errorLine[y + 1, x + 1] = ClipL(R_errorLine[y + 1, x + 1] + quantisationErrorR * 1 / 16);
+                            G_errorLine[y + 1, x + 1] = ClipC(G_errorLine[y + 1, x + 1] + quantisationErrorG * 1 / 16);
                             B_errorLine[y + 1, x + 1] = ClipC(B_errorLine[y + 1, x + 1] + quantisationErrorB * 1 / 16);
                         }
                     }
@@ -848,10 +846,10 @@ namespace C64VideoConverter
         /// <summary>
         /// Apply error and ensure not out of bounds
         /// </summary>
-        static void ApplyErrorAndClip(double L_forwardError, double A_forwardError, double B_forwardError, Rgb actual)
+        static void ApplyErrorAndClip(double R_forwardError, double G_forwardError, double B_forwardError, Rgb actual)
         {
 
-            actual.R = actual.R + L_forwardError;
+            actual.R = actual.R + R_forwardError;
             if (Program.clip)
             {
                 if (actual.R > 255)
@@ -859,7 +857,7 @@ namespace C64VideoConverter
                 if (actual.R < 0)
                     actual.R = 0;
             }
-            actual.G = actual.G + A_forwardError;
+            actual.G = actual.G + G_forwardError;
             if (Program.clip)
             {
                 if (actual.G > 255)
@@ -1039,12 +1037,12 @@ namespace C64VideoConverter
             // The same hi-res frame as ProcessImage writes: the four colour indexes in its first
             // 4 bytes, then the frame from its 5th byte, repeated count times.
             var colorsAndData = ConvertBitmapActual(bitmap, 0, 96, false);
-            byte[] data = colorsAndData.Item1;
+            byte[] frame = colorsAndData.Item1;
             byte[] colors = colorsAndData.Item2;
             for (int i = 0; i < count; i++)
             {
                 outFile.Write(colors, 0, colors.Length);
-                outFile.Write(data, colors.Length, data.Length - colors.Length);
+                outFile.Write(frame, colors.Length, frame.Length - colors.Length);
             }
             outFile.Close();
         }
@@ -1067,14 +1065,14 @@ namespace C64VideoConverter
                     bitmap.Dispose();
                     if (!mc)
                     {
-                        byte[] colors = colorsAndData.Item1;
-                        byte[] data = colorsAndData.Item2;
+                        byte[] frame = colorsAndData.Item1;
+                        byte[] colors = colorsAndData.Item2;
 
-                        outFile.Write(data, 0, data.Length); // First frame has the colors not sure if I really need them
-                        outFile.Write(data, 0, data.Length);
-                        outFile.Write(data, 0, data.Length);
-                        outFile.Write(data, 0, data.Length);
-                        outFile.Write(colors, 16, colors.Length - 16);
+                        outFile.Write(colors, 0, colors.Length); // First frame has the colors not sure if I really need them
+                        outFile.Write(colors, 0, colors.Length);
+                        outFile.Write(colors, 0, colors.Length);
+                        outFile.Write(colors, 0, colors.Length);
+                        outFile.Write(frame, 16, frame.Length - 16);
                     }
                     else
                     {
@@ -1106,11 +1104,11 @@ namespace C64VideoConverter
             var colorsAndData = ConvertBitmapActual(bitmap, yStart, height, mc);
             if (!mc)
             {
-                byte[] colors = colorsAndData.Item1;
-                byte[] data = colorsAndData.Item2;
+                byte[] frame = colorsAndData.Item1;
+                byte[] colors = colorsAndData.Item2;
 
-                outFile.Write(data, 0, data.Length); // First frame has the colors not sure if I really need them
-                outFile.Write(colors, 4, colors.Length - 4);
+                outFile.Write(colors, 0, colors.Length); // First frame has the colors not sure if I really need them
+                outFile.Write(frame, 4, frame.Length - 4);
                 outFile.Close();
             }
             else
