@@ -945,9 +945,9 @@ namespace C64VideoConverter
                 for (int x = 0; x < theBitmap.Width; x++)
                 {
                     int columnNumber = x / 4;
-                    // 320 is the hi-res row size. Each 2-bit pixel value selects one of the four
-                    // entries in colors, which are indexes into the palette.
-                    int frameidx = (rowNumber * 320) + (y % 8) + (columnNumber * 8);
+                    // Each 2-bit pixel value selects one of the four entries in colors, which are
+                    // indexes into the palette.
+                    int frameidx = (rowNumber * Program.GetRowSize(false)) + (y % 8) + (columnNumber * 8);
                     int m = mask[x % 4];
                     int s = shift[x % 4];
                     int maskedByte = (img[frameidx] & m) >> s;
